@@ -150,13 +150,15 @@ namespace DeviceDiscoveryControl
         }
 
         /// <summary>
-        /// The "No devices found." string item fails the cast and is treated like no selection.
+        /// The "No devices found." string item fails the cast and is treated like no selection, as is
+        /// a null SelectedItem, which fails the unboxing when the selected item leaves the list.
         /// </summary>
         private void upnpDevicesListBox_SelectedIndexChanged(object sender, EventArgs e)
         {
             UPnPDevice upnpDevice = null;
             try { upnpDevice = ((DeviceItem)discoveredDevicesListBox.SelectedItem).Device; }
             catch (InvalidCastException) { }
+            catch (NullReferenceException) { }
             if (upnpDevice != null)
             {
                 if (upnpDevice.PresentationURL != null && upnpDevice.PresentationURL.Length > 0)
