@@ -39,13 +39,13 @@ namespace DeviceDiscoveryControl.Tests
         /// </summary>
         class Host : IDisposable
         {
-            public readonly Form Form = new Form();
+            readonly Form form = new Form();
             public readonly DeviceDiscoveryControl Control = new DeviceDiscoveryControl();
 
             public Host()
             {
-                Form.Controls.Add(Control);
-                Form.Show();
+                form.Controls.Add(Control);
+                form.Show();
             }
 
             public ListBox List { get { return Find<ListBox>(Control); } }
@@ -61,7 +61,7 @@ namespace DeviceDiscoveryControl.Tests
 
             public void Dispose()
             {
-                Form.Dispose();
+                form.Dispose();
             }
 
             static T Find<T>(Control parent) where T : Control

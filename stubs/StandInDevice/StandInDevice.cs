@@ -102,7 +102,7 @@ namespace StandInDevice
                     }
                 }
             }
-            catch (ObjectDisposedException)
+            catch (Exception e) when (e is SocketException || e is ObjectDisposedException)
             {
             }
         }

@@ -19,6 +19,8 @@ namespace UPNPLib
 
     internal class UPnPDeviceClass : UPnPDevice
     {
+        static readonly object fetching = new object();
+
         public string FriendlyName { get; private set; }
         public string ManufacturerName { get; private set; }
         public string UniqueDeviceName { get; private set; }
@@ -26,12 +28,16 @@ namespace UPNPLib
 
         /// <summary>
         /// Fetches the description at location and reads its root device. A relative presentation
-        /// URL is made absolute against URLBase, or the location when there is none.
+        /// URL is made absolute against URLBase, or the location when there is none. Fetches run one at
+        /// a time: Mono's web client stalls for seconds when many threads wait on it at once.
         /// </summary>
         internal static UPnPDeviceClass Read(string location)
         {
             XmlDocument description = new XmlDocument();
-            description.Load(location);
+            lock (fetching)
+            {
+                description.Load(location);
+            }
             XmlElement root = description.DocumentElement;
             XmlElement device = root["device"];
             Uri baseUri = new Uri(root["URLBase"] != null ? root["URLBase"].InnerText : location);
