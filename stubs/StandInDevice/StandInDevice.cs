@@ -93,11 +93,11 @@ namespace StandInDevice
                     string searchTarget = Regex.Match(message, @"^ST:[ \t]*(.*?)\r?$", RegexOptions.Multiline | RegexOptions.IgnoreCase).Groups[1].Value;
                     foreach (string[] device in devices)
                     {
-                        if (message.StartsWith("M-SEARCH ") && (searchTarget == "ssdp:all" || searchTarget == "upnp:rootdevice" || searchTarget == device[2]))
+                        bool byUdn = searchTarget == device[2];
+                        if (message.StartsWith("M-SEARCH ") && (byUdn || searchTarget == "ssdp:all" || searchTarget == "upnp:rootdevice"))
                         {
-                            string type = searchTarget == device[2] ? "" : "::upnp:rootdevice";
                             ssdp.SendTo(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nCACHE-CONTROL: max-age=1800\r\nEXT:\r\nLOCATION: " + Location(device)
-                                + "\r\nST: " + (type == "" ? device[2] : "upnp:rootdevice") + "\r\nUSN: " + device[2] + type + "\r\n\r\n"), sender);
+                                + "\r\nST: " + (byUdn ? device[2] : "upnp:rootdevice") + "\r\nUSN: " + device[2] + (byUdn ? "" : "::upnp:rootdevice") + "\r\n\r\n"), sender);
                         }
                     }
                 }

@@ -84,9 +84,10 @@ namespace UPNPLib
                     if (searcher.Poll((int)left.TotalMilliseconds * 1000, SelectMode.SelectRead))
                     {
                         string answer = Receive(searcher);
-                        if (!answered.Contains(Header(answer, "USN")))
+                        string usn = Header(answer, "USN");
+                        if (!answered.Contains(usn))
                         {
-                            answered.Add(Header(answer, "USN"));
+                            answered.Add(usn);
                             AddDevice(Header(answer, "LOCATION"));
                         }
                     }
