@@ -17,6 +17,10 @@ namespace DeviceDiscoveryControl
             {
                 components.Dispose();
             }
+            if (disposing && findId != 0)
+            {
+                deviceFinder.CancelAsyncFind(findId);
+            }
             base.Dispose(disposing);
         }
 

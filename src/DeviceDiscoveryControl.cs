@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows.Forms;
 using UPNPLib;
 using System.ComponentModel;
@@ -25,6 +26,7 @@ namespace DeviceDiscoveryControl
 
         UPnPDeviceFinder deviceFinder;
         DeviceFinderCallbackObject deviceFinderCallback;
+        int findId;
 
         /// <summary>
         /// The GUID and method order must match the native UPnP device finder callback interface.
@@ -132,7 +134,7 @@ namespace DeviceDiscoveryControl
             noBrowserInstructions.Dock = DockStyle.Fill;
             splitContainer1.Panel2.Controls.Add(noBrowserInstructions);
 
-            if (!this.DesignMode)
+            if (LicenseManager.UsageMode != LicenseUsageMode.Designtime)
             {
                 this.discoveredDevicesListBox.SelectedIndexChanged += new EventHandler(upnpDevicesListBox_SelectedIndexChanged);
 
@@ -197,7 +199,8 @@ namespace DeviceDiscoveryControl
 
         /// <summary>
         /// Clears the list and disables it until SearchComplete fires. "upnp:rootdevice" matches
-        /// root devices only, and each call starts a new asynchronous find.
+        /// root devices only, and each call cancels the previous find and starts a new asynchronous
+        /// one.
         /// </summary>
         public void SearchForDevices()
         {
@@ -207,8 +210,12 @@ namespace DeviceDiscoveryControl
             splitContainer1.Panel2.GetContainerControl().ActiveControl = noBrowserInstructions;
             discoveredDevicesListBox.Items.Clear();
 
-            int id = deviceFinder.CreateAsyncFind("upnp:rootdevice", 0, deviceFinderCallback);
-            deviceFinder.StartAsyncFind(id);
+            if (findId != 0)
+            {
+                deviceFinder.CancelAsyncFind(findId);
+            }
+            findId = deviceFinder.CreateAsyncFind("upnp:rootdevice", 0, deviceFinderCallback);
+            deviceFinder.StartAsyncFind(findId);
             discoveredDevicesListBox.Enabled = false;
         }
 
@@ -244,7 +251,7 @@ namespace DeviceDiscoveryControl
         {
             if (!showOnlyCrestronDevices || device.ManufacturerName.StartsWith("Crestron", StringComparison.InvariantCultureIgnoreCase))
             {
-                foreach (DeviceItem deviceItem in discoveredDevicesListBox.Items)
+                foreach (DeviceItem deviceItem in discoveredDevicesListBox.Items.OfType<DeviceItem>())
                 {
                     if (deviceItem.Device.UniqueDeviceName == device.UniqueDeviceName)
                     {
@@ -260,7 +267,7 @@ namespace DeviceDiscoveryControl
 
         void deviceFinderCallback_DeviceRemoved(string udn)
         {
-            foreach (DeviceItem deviceItem in discoveredDevicesListBox.Items)
+            foreach (DeviceItem deviceItem in discoveredDevicesListBox.Items.OfType<DeviceItem>())
             {
                 if (deviceItem.Device.UniqueDeviceName == udn)
                 {

@@ -162,6 +162,14 @@ namespace DeviceDiscoveryControl.Tests
                 Assert.Equal(new[] { "No devices found." }, host.Names);
                 Assert.False(host.List.Enabled);
                 Assert.Equal("Press the F5 key or click the Refresh button to try again.", host.Label.Text);
+
+                using (StandInDevice.StandInDevice standIn = new StandInDevice.StandInDevice(devices))
+                {
+                    WaitFor(() => host.List.Items.Count == 3);
+                    standIn.SayGoodbye("uuid:test-lobby-panel");
+                    WaitFor(() => host.List.Items.Count == 2);
+                    Assert.Equal(new[] { "No devices found.", "Boardroom Control Processor" }, host.Names);
+                }
             }
         }
 

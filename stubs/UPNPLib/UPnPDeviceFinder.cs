@@ -16,6 +16,7 @@ namespace UPNPLib
     {
         int CreateAsyncFind(string bstrTypeURI, int dwFlags, object punkDeviceFinderCallback);
         void StartAsyncFind(int lFindData);
+        void CancelAsyncFind(int lFindData);
     }
 
     public class UPnPDeviceFinderClass : UPnPDeviceFinder
@@ -37,11 +38,16 @@ namespace UPNPLib
             finds[lFindData].Start();
         }
 
+        public void CancelAsyncFind(int lFindData)
+        {
+            finds[lFindData].Cancel();
+        }
+
         /// <summary>
         /// One find: a search that ends in SearchComplete, and a listener for NOTIFY messages of its
-        /// type for as long as the process lives. Callbacks go through the callback's interface,
-        /// found by its Guid as COM does, on the SynchronizationContext of the thread that created
-        /// the find.
+        /// type until the find is cancelled, after which it calls back no more. Callbacks go through
+        /// the callback's interface, found by its Guid as COM does, on the SynchronizationContext of
+        /// the thread that created the find.
         /// </summary>
         class AsyncFind
         {
@@ -51,6 +57,8 @@ namespace UPNPLib
             readonly Type callbackInterface;
             readonly SynchronizationContext context = SynchronizationContext.Current;
             readonly IPAddress localInterface = IPAddress.Parse(Environment.GetEnvironmentVariable("UPNP_INTERFACE") ?? "127.0.0.1");
+            Socket listener;
+            volatile bool cancelled;
 
             public AsyncFind(int findData, string typeUri, object callback)
             {
@@ -62,11 +70,11 @@ namespace UPNPLib
 
             public void Start()
             {
-                Socket listener = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+                listener = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
                 listener.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                 listener.Bind(new IPEndPoint(IPAddress.Any, ssdpGroup.Port));
                 listener.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership, new MulticastOption(ssdpGroup.Address, localInterface));
-                new Thread(() => Listen(listener)) { IsBackground = true }.Start();
+                new Thread(Listen) { IsBackground = true }.Start();
 
                 Socket searcher = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
                 searcher.Bind(new IPEndPoint(localInterface, 0));
@@ -96,22 +104,34 @@ namespace UPNPLib
                 Call("SearchComplete", findData);
             }
 
-            void Listen(Socket listener)
+            public void Cancel()
             {
-                while (true)
+                cancelled = true;
+                listener.Close();
+            }
+
+            void Listen()
+            {
+                try
                 {
-                    string message = Receive(listener);
-                    if (message.StartsWith("NOTIFY ") && Header(message, "NT") == typeUri)
+                    while (true)
                     {
-                        if (Header(message, "NTS") == "ssdp:alive")
+                        string message = Receive(listener);
+                        if (message.StartsWith("NOTIFY ") && Header(message, "NT") == typeUri)
                         {
-                            AddDevice(Header(message, "LOCATION"));
-                        }
-                        else if (Header(message, "NTS") == "ssdp:byebye")
-                        {
-                            Call("DeviceRemoved", findData, Header(message, "USN").Split(new[] { "::" }, StringSplitOptions.None)[0]);
+                            if (Header(message, "NTS") == "ssdp:alive")
+                            {
+                                AddDevice(Header(message, "LOCATION"));
+                            }
+                            else if (Header(message, "NTS") == "ssdp:byebye")
+                            {
+                                Call("DeviceRemoved", findData, Header(message, "USN").Split(new[] { "::" }, StringSplitOptions.None)[0]);
+                            }
                         }
                     }
+                }
+                catch (Exception e) when (e is SocketException || e is ObjectDisposedException)
+                {
                 }
             }
 
@@ -136,6 +156,10 @@ namespace UPNPLib
             {
                 SendOrPostCallback call = delegate
                 {
+                    if (cancelled)
+                    {
+                        return;
+                    }
                     try
                     {
                         callbackInterface.GetMethod(method).Invoke(callback, args);
