@@ -66,19 +66,19 @@ namespace DeviceDiscoveryControl
             /// The event is invoked without a null check, so every event needs a subscriber before
             /// a search starts.
             /// </summary>
-            int IUPnPDeviceFinderCallback.DeviceAdded(int findDate, IUPnPDevice device)
+            int IUPnPDeviceFinderCallback.DeviceAdded(int findData, IUPnPDevice device)
             {
                 DeviceAdded((UPnPDevice)device);
                 return 0;
             }
 
-            int IUPnPDeviceFinderCallback.DeviceRemoved(int findDate, string udn)
+            int IUPnPDeviceFinderCallback.DeviceRemoved(int findData, string udn)
             {
                 DeviceRemoved(udn);
                 return 0;
             }
 
-            int IUPnPDeviceFinderCallback.SearchComplete(int findDate)
+            int IUPnPDeviceFinderCallback.SearchComplete(int findData)
             {
                 SearchCompleted();
                 return 0;
