@@ -112,7 +112,7 @@ namespace DeviceDiscoveryControl
             }
             public override string ToString()
             {
-                return ((IUPnPDevice)m_device).FriendlyName;
+                return m_device.FriendlyName;
             }
         }
 
